@@ -55,12 +55,12 @@ internal static class DesktopLauncher
 
   private static int Launch(string folder, string result)
   {
-    string launcher = Path.Combine(folder, "desktop.mjs");
-    if (!File.Exists(launcher)) throw new InvalidOperationException("Keep the launcher in the Sectionworks folder with desktop.mjs. Extract the entire ZIP before opening the game.");
+    string service = Path.Combine(folder, "desktop.mjs");
+    if (!File.Exists(service)) throw new InvalidOperationException("Keep the launcher in the Sectionworks folder with desktop.mjs. Extract the entire ZIP before opening the game.");
     string node = FindNode(folder);
     if (node == null || !SupportsSQLite(node, folder)) throw new InvalidOperationException("Extract the entire game ZIP, or install Node.js 24 or newer for the source checkout.");
 
-    ProcessStartInfo start = HiddenProcess(node, Quote(launcher) + " --launch-result " + Quote(result), folder);
+    ProcessStartInfo start = HiddenProcess(node, Quote(service) + " --launch-result " + Quote(result), folder);
     using (Process process = Process.Start(start))
     {
       Stopwatch wait = Stopwatch.StartNew();
