@@ -111,9 +111,9 @@ internal static class DesktopLauncher
     {
       if (!process.WaitForExit(3500) || process.ExitCode != 0) return false;
       // For example, "v24.1.0" becomes "24.1.0", giving major 24.
-      string runtime = process.StandardOutput.ReadToEnd().Trim().TrimStart('v');
+      string version = process.StandardOutput.ReadToEnd().Trim().TrimStart('v');
       int major;
-      return int.TryParse(runtime.Split('.')[0], out major) && major >= 24;
+      return int.TryParse(version.Split('.')[0], out major) && major >= 24;
     }
   }
 
